@@ -1,0 +1,6 @@
+namespace NotesOnline.Client.Shared
+{
+    public partial class SidebarAd
+    {
+    }
+}
