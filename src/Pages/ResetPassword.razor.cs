@@ -19,9 +19,7 @@ using Microsoft.Extensions.Options;
 using NotesOnline.Client.Helper;
 using NotesOnline.Client.Shared;
 using NotesOnline.Client.State;
-using NotesOnline.Domain.Entities;
 using NotesOnline.Shared.Auth;
-using NotesOnline.Shared.Settings;
 
 namespace NotesOnline.Client.Pages
 {

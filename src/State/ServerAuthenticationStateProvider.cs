@@ -13,9 +13,7 @@ using System.Threading.Tasks;
 using Blazored.LocalStorage;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.JSInterop;
-using NotesOnline.Domain.Entities;
 using NotesOnline.Shared.Auth;
-using NotesOnline.Shared.Settings;
 
 namespace NotesOnline.Client.State
 {

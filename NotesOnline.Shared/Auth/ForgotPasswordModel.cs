@@ -1,0 +1,7 @@
+namespace NotesOnline.Shared.Auth
+{
+    public class ForgotPasswordModel
+    {
+        public string Email { get; set; }
+    }
+}
