@@ -34,9 +34,10 @@ namespace NotesOnline.Client.Editor
             await jsRuntime.InvokeVoidAsync("textEditor.loadHtml", editorElement, html);
         }
 
-        public async Task<string> GetHTML()
+        public Task<string> GetHTML()
         {
-            return await jsRuntime.InvokeAsync<string>("textEditor.getHtml", editorElement);
+            // Read synchronously, so that the caller never gets HTML older than content loaded while it waited.
+            return Task.FromResult(((IJSInProcessRuntime)jsRuntime).Invoke<string>("textEditor.getHtml", editorElement));
         }
     }
 }
