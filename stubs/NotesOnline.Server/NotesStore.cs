@@ -170,8 +170,11 @@ public class NotesStore
             notes.Add(note);
         }
 
-        return new NoteDetailViewModel { Id = note.Id, Title = note.Title, Content = note.Content, ReadKey = note.ReadKey, EditKey = note.EditKey };
+        return Detail(note);
     }
+
+    private static NoteDetailViewModel Detail(Note note) =>
+        new() { Id = note.Id, Title = note.Title, Content = note.Content, ReadKey = note.ReadKey, EditKey = note.EditKey };
 
     private static string NewKey() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 
@@ -186,7 +189,7 @@ public class NotesStore
                 return null;
             }
 
-            var detail = new NoteDetailViewModel { Id = note.Id, Title = note.Title, Content = note.Content, ReadKey = note.ReadKey, EditKey = note.EditKey };
+            var detail = Detail(note);
             if (note.Id != key)
             {
                 detail.UserShareName = usersByEmail.Values.FirstOrDefault(u => u.Id == note.Owner)?.Email;
