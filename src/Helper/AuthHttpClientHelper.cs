@@ -75,7 +75,8 @@ namespace NotesOnline.Client.Helper
 
 			if (authState.User.Identity.IsAuthenticated)
 			{
-				await _httpClient.PutAsJsonAsync(url, content);
+				using var response = await _httpClient.PutAsJsonAsync(url, content);
+				response.EnsureSuccessStatusCode();
 			}
 			else
 			{
@@ -88,13 +89,14 @@ namespace NotesOnline.Client.Helper
 				// Only AuthGetJsonAsync checks for an existing query string. Here and in the other
 				// methods the id is always added after "?", so the url passed in must not already
 				// contain a query.
-				await _httpClient.PutAsJsonAsync(url + $"?deviceId={deviceId}", content);
+				using var response = await _httpClient.PutAsJsonAsync(url + $"?deviceId={deviceId}", content);
+				response.EnsureSuccessStatusCode();
 			}
 		}
 
 		/// <summary>
 		/// Returns the raw response, so the caller decides how to treat its status. The JSON PUT
-		/// and POST variants return nothing.
+		/// and POST variants return nothing and throw HttpRequestException on a non-success status.
 		/// </summary>
 		public async Task<HttpResponseMessage> AuthPostAsync(string url, HttpContent content)
 		{
@@ -124,7 +126,8 @@ namespace NotesOnline.Client.Helper
 
 			if (authState.User.Identity.IsAuthenticated)
 			{
-				await _httpClient.PostAsJsonAsync(url, content);
+				using var response = await _httpClient.PostAsJsonAsync(url, content);
+				response.EnsureSuccessStatusCode();
 			}
 			else
 			{
@@ -134,7 +137,8 @@ namespace NotesOnline.Client.Helper
 				}
 
 				Console.WriteLine("DeviceId: " + deviceId);
-				await _httpClient.PostAsJsonAsync(url + $"?deviceId={deviceId}", content);
+				using var response = await _httpClient.PostAsJsonAsync(url + $"?deviceId={deviceId}", content);
+				response.EnsureSuccessStatusCode();
 			}
 		}
 

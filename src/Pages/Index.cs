@@ -21,7 +21,7 @@ namespace NotesOnline.Client.Pages
     [Route("/")]
     [Route("/{noteId}")]
     [Route("/s/{shareKey}")]
-    public class Index : ComponentBase
+    public class Index : ComponentBase, IDisposable
     {
 
         [Inject]
@@ -307,13 +307,16 @@ namespace NotesOnline.Client.Pages
                     string deviceId = await deviceState.GetDeviceId();
                     string userId = (await authProvider.GetAuthenticationStateAsync()).User.Claims.FirstOrDefault(c => c.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
 
-                    await httpClient.PostAsJsonAsync("/api/notes/move", new MoveNotesViewModel()
+                    var moveResponse = await httpClient.PostAsJsonAsync("/api/notes/move", new MoveNotesViewModel()
                     {
                         DeviceId = deviceId,
                         UserId = userId
                     });
 
-                    await deviceState.SetNotesMigrated(true);
+                    if (moveResponse.IsSuccessStatusCode)
+                    {
+                        await deviceState.SetNotesMigrated(true);
+                    }
                     await LoadNotes();
                 }
             }
@@ -332,7 +335,7 @@ namespace NotesOnline.Client.Pages
 
         private void SearchStoppedTyping(Object source, ElapsedEventArgs e)
         {
-            Task.Run(async () =>
+            InvokeAsync(async () =>
             {
                 await LoadNotes();
             });
@@ -410,6 +413,12 @@ namespace NotesOnline.Client.Pages
             NoteId = id;
             Console.WriteLine("realoading state, noteid: " + NoteId);
             StateHasChanged();
+        }
+
+        public void Dispose()
+        {
+            snackBarTimer.Dispose();
+            searchTypingTimer.Dispose();
         }
     }
 }

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
+using NotesOnline.Client.Helper;
 using NotesOnline.Client.Shared;
 using NotesOnline.Client.State;
 using NotesOnline.Shared.Auth;
@@ -129,8 +130,8 @@ namespace NotesOnline.Client.Pages
                 RequestUri = navigationManager.ToAbsoluteUri("auth/user/signin"),
                 Headers =
                     {
-                        { "X-Email", loginViewModel.Email },
-                        { "X-Password", loginViewModel.Password }
+                        { "X-Email", HeaderValue.FromText(loginViewModel.Email) },
+                        { "X-Password", HeaderValue.FromText(loginViewModel.Password) }
                     }
             };
 

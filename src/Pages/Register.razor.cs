@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
+using NotesOnline.Client.Helper;
 using NotesOnline.Client.Shared;
 using NotesOnline.Client.State;
 using NotesOnline.Shared.Auth;
@@ -150,8 +151,8 @@ namespace NotesOnline.Client.Pages
                     RequestUri = navigationManager.ToAbsoluteUri("auth/user/register"),
                     Headers =
                     {
-                        { "X-Email", loginViewModel.Email },
-                        { "X-Password", loginViewModel.Password }
+                        { "X-Email", HeaderValue.FromText(loginViewModel.Email) },
+                        { "X-Password", HeaderValue.FromText(loginViewModel.Password) }
                     }
                 };
 

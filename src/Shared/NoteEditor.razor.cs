@@ -17,7 +17,7 @@ using System.Timers;
 
 namespace NotesOnline.Client.Shared
 {
-    public partial class NoteEditor
+    public partial class NoteEditor : IDisposable
     {
         [Inject] private IJSRuntime jsRuntime { get; set; }
         [Inject] private AuthHttpClientHelper authHttpClient { get; set; }
@@ -225,7 +225,11 @@ namespace NotesOnline.Client.Shared
 
             if (sharedNote)
             {
-                await authHttpClient.AuthPutJsonAsync<NoteDetailViewModel>($"/api/notes/{NoteShareKey}", note);
+                // A view key is refused by the server, and its editor is read-only: nothing to save.
+                if (isEditKey)
+                {
+                    await authHttpClient.AuthPutJsonAsync<NoteDetailViewModel>($"/api/notes/{NoteShareKey}", note);
+                }
             }
             else
             {
@@ -260,27 +264,34 @@ namespace NotesOnline.Client.Shared
             note.Title = Title;
             note.Content = Content;
 
-            var response = await authHttpClient.AuthPostAsync("/api/notes", new StringContent(JsonConvert.SerializeObject(note), Encoding.UTF8, "application/json"));
-            var noteDetailViewModel = JsonConvert.DeserializeObject<NoteDetailViewModel>(await response.Content.ReadAsStringAsync());
-
-            note.Id = noteDetailViewModel.Id;
-            NoteId = noteDetailViewModel.Id;
-
-            lastPropagatedNoteId = note.Id;
-            
-            await NoteIdChanged.InvokeAsync(NoteId);
-
-            lastSavedContentHash = HashService.GetSHA1Hash(note.Content);
-
-            if (!string.IsNullOrWhiteSpace(note.Title))
+            try
             {
-                lastSavedTitleHash = HashService.GetSHA1Hash(note.Title);
+                var response = await authHttpClient.AuthPostAsync("/api/notes", new StringContent(JsonConvert.SerializeObject(note), Encoding.UTF8, "application/json"));
+                response.EnsureSuccessStatusCode();
+                var noteDetailViewModel = JsonConvert.DeserializeObject<NoteDetailViewModel>(await response.Content.ReadAsStringAsync());
+
+                note.Id = noteDetailViewModel.Id;
+                NoteId = noteDetailViewModel.Id;
+
+                lastPropagatedNoteId = note.Id;
+            
+                await NoteIdChanged.InvokeAsync(NoteId);
+
+                lastSavedContentHash = HashService.GetSHA1Hash(note.Content);
+
+                if (!string.IsNullOrWhiteSpace(note.Title))
+                {
+                    lastSavedTitleHash = HashService.GetSHA1Hash(note.Title);
+                }
+
+                await jsRuntime.InvokeVoidAsync("SavedChanges");
+
+                noteSaved = true;
             }
-
-            await jsRuntime.InvokeVoidAsync("SavedChanges");
-
-            noteSaved = true;
-            creatingNote = false;
+            finally
+            {
+                creatingNote = false;
+            }
         }
 
         private void PropagateNoteToEditorIfNeeded()
@@ -465,6 +476,14 @@ namespace NotesOnline.Client.Shared
         {
             this.largeView = !this.largeView;
             StateHasChanged();
+        }
+
+        public void Dispose()
+        {
+            typingTimer.Dispose();
+            loadNotesTimer.Dispose();
+            copyNoteContentTimer.Dispose();
+            saveNoteTimer.Dispose();
         }
     }
 }

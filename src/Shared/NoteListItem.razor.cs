@@ -54,19 +54,24 @@ namespace NotesOnline.Client.Shared
 
             isSnackbarActive = true;
 
-            await authHttpClient.AuthPutJsonAsync<object>("/api/notes/" + id + "/ttl", null);
+            try
+            {
+                await authHttpClient.AuthPutJsonAsync<object>("/api/notes/" + id + "/ttl", null);
 
-            ClearNote();
+                ClearNote();
 
-            var reloadTask = ReloadNotes();
+                var reloadTask = ReloadNotes();
 
-            await AfterDeleteCheck();
+                await AfterDeleteCheck();
 
-            ShowSnackbar(id);
+                ShowSnackbar(id);
 
-            await reloadTask;
-
-            isSnackbarActive = false;
+                await reloadTask;
+            }
+            finally
+            {
+                isSnackbarActive = false;
+            }
         }
 
         private async Task NavigateToNote(string id)

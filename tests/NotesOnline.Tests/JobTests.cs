@@ -86,10 +86,15 @@ public class JobTests
     public async Task TypingANewNoteCreatesAndListsIt()
     {
         var page = await app.NewPageAsync();
+        await page.RouteAsync(url => url.Contains("/api/notes?deviceId="), route => route.FulfillAsync(new() { Status = 500 }), new() { Times = 1 });
+        await page.FillAsync(TitleInput, "Nákup");
+        await page.ClickAsync(Editor);
+        await page.RunAndWaitForResponseAsync(() => page.Keyboard.TypeAsync("mléko"), r => r.Status == 500);
         var created = page.WaitForResponseAsync(r => r.Request.Method == "POST" && r.Url.Contains("/api/notes?"));
 
-        await WriteNoteAsync(page, "Nákup", "mléko a chléb");
+        await page.Keyboard.TypeAsync(" a chléb");
 
+        await Expect(page.Locator(NoteItems).Filter(new() { HasText = "Nákup" })).ToContainTextAsync("mléko a chléb");
         Assert.True((await created).Ok);
         await Expect(page.Locator(NoteItems)).ToContainTextAsync(DateTime.Now.ToString("dd.MM.yyyy"));
     }
@@ -104,7 +109,12 @@ public class JobTests
         await Expect(page.Locator(Editor)).ToHaveTextAsync("zavolat domů");
         await page.ClickAsync(Editor);
         await page.Keyboard.PressAsync("End");
-        await page.Keyboard.TypeAsync(" a uklidit");
+        await page.RouteAsync(url => url.Contains("/api/notes/"), route => route.Request.Method == "PUT" ? route.FulfillAsync(new() { Status = 500 }) : route.FallbackAsync());
+        await page.RunAndWaitForResponseAsync(() => page.Keyboard.TypeAsync(" a"), r => r.Status == 500);
+        await page.WaitForTimeoutAsync(500);
+        await Expect(page.Locator(EditorLabel)).ToHaveTextAsync("Ukládání...");
+        await page.UnrouteAllAsync();
+        await page.Keyboard.TypeAsync(" uklidit");
 
         await Expect(page.Locator(NoteItems)).ToContainTextAsync("zavolat domů a uklidit");
         await page.ReloadAsync();
@@ -197,6 +207,8 @@ public class JobTests
         await Expect(viewer.Locator(Editor)).ToHaveTextAsync("neměnit");
         await Expect(viewer.Locator(TitleInput)).ToHaveJSPropertyAsync("readOnly", true);
         await Expect(viewer.Locator(SearchInput)).ToHaveCountAsync(0);
+        await viewer.ClickAsync(".hide-note");
+        await Expect(viewer).ToHaveURLAsync(app.BaseUrl);
 
         await viewer.GotoAsync("s/neznamyklic");
         await Expect(viewer).ToHaveURLAsync(app.BaseUrl);
@@ -250,11 +262,15 @@ public class JobTests
         await page.ClickAsync("button[type=submit]");
         await Expect(page.Locator(".alert")).ToHaveTextAsync("Neplatný email nebo heslo (min. 6 znaků)");
 
-        await page.FillAsync("input[placeholder='Heslo (min. 6 znaků)']", "heslo123");
-        await page.FillAsync("input[placeholder='Heslo znovu']", "heslo123");
+        await page.FillAsync("input[placeholder='Heslo (min. 6 znaků)']", "heslo čeřich");
+        await page.FillAsync("input[placeholder='Heslo znovu']", "heslo čeřich");
         await page.ClickAsync("button[type=submit]");
         await Expect(page).ToHaveURLAsync(app.BaseUrl);
         await Expect(page.Locator("nav")).ToContainTextAsync(email);
+
+        var elsewhere = await app.NewPageAsync("login");
+        await SignInAsync(elsewhere, email, "heslo čeřich");
+        await Expect(elsewhere.Locator("nav")).ToContainTextAsync(email);
     }
 
     [Fact]
