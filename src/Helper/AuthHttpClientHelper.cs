@@ -40,8 +40,7 @@ namespace NotesOnline.Client.Helper
 			// when auth/user reported IsAuthenticated.
 			if (authState.User.Identity.IsAuthenticated)
 			{
-				var result = await _httpClient.GetFromJsonAsync<T>(url);
-				return result;
+				return await _httpClient.GetFromJsonAsync<T>(url);
 			}
 			else
 			{
@@ -58,13 +57,11 @@ namespace NotesOnline.Client.Helper
 				{
 					// GetFromJsonAsync throws HttpRequestException on a non-success status, so
 					// callers get an exception instead of a default value.
-					var result = await _httpClient.GetFromJsonAsync<T>(url + $"&deviceId={deviceId}");
-					return result;
+					return await _httpClient.GetFromJsonAsync<T>(url + $"&deviceId={deviceId}");
 				}
 				else
 				{
-					var result = await _httpClient.GetFromJsonAsync<T>(url + $"?deviceId={deviceId}");
-					return result;
+					return await _httpClient.GetFromJsonAsync<T>(url + $"?deviceId={deviceId}");
 				}
 			}
 		}
@@ -104,8 +101,7 @@ namespace NotesOnline.Client.Helper
 
 			if (authState.User.Identity.IsAuthenticated)
 			{
-				var result = await _httpClient.PostAsync(url, content);
-				return result;
+				return await _httpClient.PostAsync(url, content);
 			}
 			else
 			{
@@ -115,8 +111,7 @@ namespace NotesOnline.Client.Helper
 				}
 
 				Console.WriteLine("DeviceId: " + deviceId);
-				var result = await _httpClient.PostAsync(url + $"?deviceId={deviceId}", content);
-				return result;
+				return await _httpClient.PostAsync(url + $"?deviceId={deviceId}", content);
 			}
 		}
 
@@ -148,8 +143,7 @@ namespace NotesOnline.Client.Helper
 
 			if (authState.User.Identity.IsAuthenticated)
 			{
-				var result = await _httpClient.PutAsync(url, content);
-				return result;
+				return await _httpClient.PutAsync(url, content);
 			}
 			else
 			{
@@ -159,8 +153,7 @@ namespace NotesOnline.Client.Helper
 				}
 
 				Console.WriteLine("DeviceId: " + deviceId);
-				var result = await _httpClient.PutAsync(url + $"?deviceId={deviceId}", content);
-				return result;
+				return await _httpClient.PutAsync(url + $"?deviceId={deviceId}", content);
 			}
 		}
 	}
