@@ -346,8 +346,7 @@ namespace NotesOnline.Client.Pages
             Console.WriteLine("Loading list of notes, searchContent: " + searchContent);
             lastSearchNumber++;
             int lastSearchNumberBeforeStart = lastSearchNumber;
-            var requestTask = authHttpClient.AuthGetJsonAsync<List<NoteListViewModel>>($"/api/notes?searchContent={Uri.EscapeDataString(searchContent ?? string.Empty)}");
-            var result = await requestTask;
+            var result = await authHttpClient.AuthGetJsonAsync<List<NoteListViewModel>>($"/api/notes?searchContent={Uri.EscapeDataString(searchContent ?? string.Empty)}");
 
             if (lastSearchNumber == lastSearchNumberBeforeStart)
             {

@@ -251,7 +251,7 @@ namespace NotesOnline.Client.Pages
 			{
 				try
 				{
-					var response = await httpClient.PostAsJsonAsync("auth/forgotpassword", new ForgotPasswordModel() { Email = forgotPassword.Email });
+					await httpClient.PostAsJsonAsync("auth/forgotpassword", new ForgotPasswordModel() { Email = forgotPassword.Email });
 
 					emailSent = true;
 					invalidEmail = false;

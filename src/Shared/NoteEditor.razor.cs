@@ -134,9 +134,7 @@ namespace NotesOnline.Client.Shared
 
             PropagateNoteToEditorIfNeeded();
 
-            var editKeyCheck = await httpClient.GetFromJsonAsync<bool>($"/api/notes/checkeditkey/{NoteShareKey}");
-
-            isEditKey = editKeyCheck;
+            isEditKey = await httpClient.GetFromJsonAsync<bool>($"/api/notes/checkeditkey/{NoteShareKey}");
             sharedNote = true;
         }
 
@@ -400,8 +398,7 @@ namespace NotesOnline.Client.Shared
         {
             if (note.Id == null)
             {
-                var contentHash = HtmlFormatter.RemoveHtmlTags(Content);
-                if (string.IsNullOrWhiteSpace(contentHash))
+                if (string.IsNullOrWhiteSpace(HtmlFormatter.RemoveHtmlTags(Content)))
                 {
                     return;
                 }

@@ -70,7 +70,7 @@ namespace NotesOnline.Client.State
 			// same stored string. Example: "A_" followed by a 36-character GUID such as "A_3f2b…".
 			if (deviceId == null)
 			{
-				var newGuid = ("A_" + Guid.NewGuid().ToString());
+				var newGuid = "A_" + Guid.NewGuid();
 				await _localStorageService.SetItemAsync("deviceId", newGuid);
 
 				return newGuid;
