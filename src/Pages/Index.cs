@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Security.Claims;
 using System.Threading.Tasks;
 using System.Timers;
 
@@ -305,7 +306,7 @@ namespace NotesOnline.Client.Pages
                 if (actionNeeded)
                 {
                     string deviceId = await deviceState.GetDeviceId();
-                    string userId = (await authProvider.GetAuthenticationStateAsync()).User.Claims.FirstOrDefault(c => c.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+                    string userId = (await authProvider.GetAuthenticationStateAsync()).User.Claims.FirstOrDefault(c => c.Type == ClaimTypes.NameIdentifier)?.Value;
 
                     var moveResponse = await httpClient.PostAsJsonAsync("/api/notes/move", new MoveNotesViewModel()
                     {
