@@ -316,44 +316,42 @@ namespace NotesOnline.Client.Shared
             Task.Run(async () =>
             {
                 Content = await Quill.GetHTML();
+                if (string.IsNullOrWhiteSpace(Title))
                 {
-                    if (string.IsNullOrWhiteSpace(Title))
+                    if (lastSyncedContentHash != HashService.GetSHA1Hash(Content))
                     {
-                        if (lastSyncedContentHash != HashService.GetSHA1Hash(Content))
-                        {
-                            noteSaved = false;
+                        noteSaved = false;
 
-                            Console.WriteLine("Setting content hash");
-                            lastSyncedContentHash = HashService.GetSHA1Hash(Content);
+                        Console.WriteLine("Setting content hash");
+                        lastSyncedContentHash = HashService.GetSHA1Hash(Content);
 
-                            await jsRuntime.InvokeVoidAsync("UnsavedChanges");
-                            
-                            saveNoteTimer.Stop();
-                            saveNoteTimer.Start();
+                        await jsRuntime.InvokeVoidAsync("UnsavedChanges");
+                        
+                        saveNoteTimer.Stop();
+                        saveNoteTimer.Start();
 
-                            ResetLoadNotesTimer();
+                        ResetLoadNotesTimer();
 
-                            StateHasChanged();
-                        }
+                        StateHasChanged();
                     }
-                    else
+                }
+                else
+                {
+                    if (lastSyncedContentHash != HashService.GetSHA1Hash(Content) || lastSyncedTitleHash != HashService.GetSHA1Hash(Title))
                     {
-                        if ((lastSyncedContentHash != HashService.GetSHA1Hash(Content) || lastSyncedTitleHash != HashService.GetSHA1Hash(Title)))
-                        {
-                            noteSaved = false;
+                        noteSaved = false;
 
-                            lastSyncedContentHash = HashService.GetSHA1Hash(Content);
-                            lastSyncedTitleHash = HashService.GetSHA1Hash(Title);
+                        lastSyncedContentHash = HashService.GetSHA1Hash(Content);
+                        lastSyncedTitleHash = HashService.GetSHA1Hash(Title);
 
-                            await jsRuntime.InvokeVoidAsync("UnsavedChanges");
+                        await jsRuntime.InvokeVoidAsync("UnsavedChanges");
 
-                            saveNoteTimer.Stop();
-                            saveNoteTimer.Start();
+                        saveNoteTimer.Stop();
+                        saveNoteTimer.Start();
 
-                            ResetLoadNotesTimer();
+                        ResetLoadNotesTimer();
 
-                            StateHasChanged();
-                        }
+                        StateHasChanged();
                     }
                 }
             });
@@ -364,27 +362,25 @@ namespace NotesOnline.Client.Shared
             Task.Run(async () =>
             {
                 Content = await Quill.GetHTML();
+                if (string.IsNullOrWhiteSpace(Title))
                 {
-                    if (string.IsNullOrWhiteSpace(Title))
+                    if (lastSavedContentHash != HashService.GetSHA1Hash(Content))
                     {
-                        if (lastSavedContentHash != HashService.GetSHA1Hash(Content))
-                        {
-                            await CreateOrUpdateNote();
-                        }
+                        await CreateOrUpdateNote();
                     }
-                    else
-                    {
-                        if ((lastSavedContentHash != HashService.GetSHA1Hash(Content) || lastSavedTitleHash != HashService.GetSHA1Hash(Title)))
-                        {
-                            await CreateOrUpdateNote();
-                        }
-                    }
-
-                    noteSaved = true;
-                    await jsRuntime.InvokeVoidAsync("SavedChanges");
-
-                    StateHasChanged();
                 }
+                else
+                {
+                    if (lastSavedContentHash != HashService.GetSHA1Hash(Content) || lastSavedTitleHash != HashService.GetSHA1Hash(Title))
+                    {
+                        await CreateOrUpdateNote();
+                    }
+                }
+
+                noteSaved = true;
+                await jsRuntime.InvokeVoidAsync("SavedChanges");
+
+                StateHasChanged();
             });
         }
 
